@@ -40,11 +40,9 @@ namespace Captura_Leitor_USB_LM
 
             dispositivo = new MorphoAcquisitionComponent(dispos[0]);
             String[] devs = dispositivo.GetConnectedDevices();
-            if (devs == null)
+            if (devs == null || devs.Length == 0)
                 throw new Exception(Utils.ResolveResString(5));
 
-            // An empty device array passes the null check and throws IndexOutOfRangeException
-            // here.
             dispositivo.DeviceName = devs[0];
             ConfiguraComponente(ref dispositivo);
             EnrollmentResult result = dispositivo.RunEnroll();
