@@ -33,9 +33,9 @@ namespace Morpho.MorphoAcquisition
         private static readonly Dictionary<string, int> linesTaken = new Dictionary<string, int>();
 
         public MorphoAcquisitionComponent() { }
-        public MorphoAcquisitionComponent(DeviceType type) { Type = type; }
+        // One reader only, so the component type chooses nothing.
+        public MorphoAcquisitionComponent(DeviceType type) { }
 
-        public DeviceType Type { get; private set; }
         public string DeviceName { get; set; }
         public CoderAlgorithm CoderAlgorithm { get; set; }
         public TemplateFormat TemplateFormat { get; set; }
@@ -50,11 +50,11 @@ namespace Morpho.MorphoAcquisition
         public SecurityLevel SecurityLevel { get; set; }
         public bool LiveImage { get; set; }
         public bool Consolidation { get; set; }
-        public string Culture { get; private set; }
 
         private static string ReaderFile { get { return Environment.GetEnvironmentVariable("MORPHO_READER"); } }
 
-        public void SetCulture(string culture) { Culture = culture; }
+        // The stand-in shows no text of its own.
+        public void SetCulture(string culture) { }
 
         public DeviceType[] CheckAvailableComponents()
         {
