@@ -211,7 +211,7 @@ namespace SqlServer
                 {
                     cmd.CommandText = (string)values[0].Value;
                     foreach (var value in values.Skip(2))
-                        cmd.Parameters.AddWithValue(value.Key, value.Value ?? DBNull.Value);
+                        cmd.Parameters.AddWithValue(value.Key, value.Value);
                     var rows = new List<object[]>();
                     string[] columns;
                     int affected;
@@ -241,22 +241,19 @@ namespace SqlServer
             return ((MemoryStream)w.BaseStream).ToArray();
         }
 
-        // TYPE_INFO and value of an INTN (0x26) or NVARCHAR (0xE7) parameter.
+        // TYPE_INFO and value of an int (INTN 0x26, 4 bytes) or NVARCHAR (0xE7) parameter, never null as SalvarDados sends them.
         static object ReadValue(BinaryReader r)
         {
             byte type = r.ReadByte();
             if (type == 0x26)
             {
-                r.ReadByte();
-                int length = r.ReadByte();
-                return length == 0 ? null : length == 8 ? r.ReadInt64() : (object)r.ReadInt32();
+                r.ReadBytes(2);
+                return r.ReadInt32();
             }
             if (type == 0xE7)
             {
-                r.ReadUInt16();
-                r.ReadBytes(Collation.Length);
-                int length = r.ReadUInt16();
-                return length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length));
+                r.ReadBytes(2 + Collation.Length);
+                return Encoding.Unicode.GetString(r.ReadBytes(r.ReadUInt16()));
             }
             throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not served.");
         }
