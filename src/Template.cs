@@ -26,11 +26,11 @@ namespace Captura_Leitor_USB_LM
         {
             int codUsuario = 0;
             int CodUsuarioBio = 0;
+            IDbConnection conn = null;
+            IDbCommand cmd = null;
+            IDataReader rs = null;
             try
             {
-                IDbConnection conn = null;
-                IDbCommand cmd = null;
-                IDataReader rs = null;
                 // 1 selects SQL Server. Any other value opens BeltaTix.mdb inside the folder given
                 // in banco.
                 if (tipoBAnco == 1)
@@ -95,6 +95,11 @@ namespace Captura_Leitor_USB_LM
             {
                 Console.WriteLine(ex.Message);
                 throw ex;
+            }
+            finally
+            {
+                if (rs != null) rs.Close();
+                if (conn != null) conn.Close();
             }
         }
 

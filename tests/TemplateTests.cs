@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Linq;
+using System.Net.NetworkInformation;
 using Xunit;
 
 namespace Captura_Leitor_USB_LM.Tests
@@ -64,6 +66,21 @@ namespace Captura_Leitor_USB_LM.Tests
                 db.Rows("DROP TABLE TemplatesHamsterSagem");
                 var error = Assert.Throws<SqlException>(() => Digital(db, "A1", "A2", 7).SalvarDados());
                 Assert.Contains("TemplatesHamsterSagem", error.Message);
+            }
+        }
+
+        [Fact]
+        public void SalvarDados_closes_its_connection_whether_it_saves_or_fails()
+        {
+            using (var db = new Database())
+            {
+                Digital(db, "A1", "A2", 7).SalvarDados();
+                db.Rows("DROP TABLE TemplatesHamsterSagem");
+                Assert.Throws<SqlException>(() => Digital(db, "A1", "A2", 7).SalvarDados());
+                SqlConnection.ClearAllPools();
+
+                Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(),
+                    c => c.RemoteEndPoint.Port == db.Server.Port && c.State == TcpState.Established);
             }
         }
     }
