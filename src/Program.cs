@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -17,14 +18,14 @@ namespace Captura_Leitor_USB_LM
             try
             {
                 digital.NumeroInner = new List<int>();
-                // With no arguments, built-in connection values, language 1 and terminal 7 are
-                // used.
+                // With no arguments, the connection values of the settings (App.config), language 1
+                // and terminal 7 are used.
                 if (args.Count() == 0)
                 {
                     digital.tipoBAnco = 1;
-                    digital.banco = "dbserver.example\\sql2014";
-                    digital.usuario_banco = "usr_beltatix";
-                    digital.senha = "<db-password>";
+                    digital.banco = ConfigurationManager.AppSettings["banco"];
+                    digital.usuario_banco = ConfigurationManager.AppSettings["usuario_banco"];
+                    digital.senha = ConfigurationManager.AppSettings["senha"];
                     digital.numeroFisico = "9386";
                     Utils.idioma = 1;
                     digital.NumeroInner.Add(7);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Data.OleDb;
 using System.Data.SqlClient;
@@ -41,7 +42,7 @@ namespace Captura_Leitor_USB_LM
                 }
                 else
                 {
-                     conn = new OleDbConnection(@"Provider=Microsoft.Jet.OLEDB.4.0;Data Source= " + banco + @"\BeltaTix.mdb;Jet OLEDB:Database Password= <db-password>;");
+                     conn = new OleDbConnection(@"Provider=Microsoft.Jet.OLEDB.4.0;Data Source= " + banco + @"\BeltaTix.mdb;Jet OLEDB:Database Password= " + ConfigurationManager.AppSettings["senha_mdb"] + ";");
                     conn.Open();
                     cmd = new OleDbCommand();
                 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using Xunit;
 
 namespace Captura_Leitor_USB_LM.Tests
@@ -73,6 +74,10 @@ namespace Captura_Leitor_USB_LM.Tests
                 Assert.Equal(new[] { "7|9386|" + Template1 + "|" + Template2 + "|0" }, db.Rows("SELECT * FROM TemplatesHamsterSagem"));
                 Assert.Equal(new[] { "7" }, db.Rows("SELECT NumeroInner FROM UsuariosEspecificosBioSagem"));
             }
+            // The server, user and password come from the settings, not from the program itself.
+            string program = BitConverter.ToString(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Captura_Leitor_USB_LM.exe")));
+            foreach (string value in new[] { "dbserver.example", "usr_beltatix", "<db-password>" })
+                Assert.DoesNotContain(BitConverter.ToString(Encoding.Unicode.GetBytes(value)), program);
         }
     }
 }
