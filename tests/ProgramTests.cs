@@ -13,13 +13,13 @@ namespace Captura_Leitor_USB_LM.Tests
     public class ProgramTests
     {
         static readonly string Template1 = "0A1B2C3D" + new string('0', 504), Template2 = "0A1B2C3E" + new string('0', 504);
+        static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Captura_Leitor_USB_LM.exe");
 
         // Runs the program, answering each message box with Return, for two minutes at most; true if it ended.
         static bool Run(params string[] args)
         {
             string reader = LeitoLMTests.Reader("0A1B2C3D", "0A1B2C3E");
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Captura_Leitor_USB_LM.exe");
-            var start = new ProcessStartInfo("mono", string.Join(" ", new[] { "\"" + exe + "\"" }.Concat(args))) { UseShellExecute = false };
+            var start = new ProcessStartInfo("mono", string.Join(" ", new[] { "\"" + Exe + "\"" }.Concat(args))) { UseShellExecute = false };
             start.EnvironmentVariables["MORPHO_READER"] = reader;
             using (Process program = Process.Start(start))
             {
@@ -60,7 +60,7 @@ namespace Captura_Leitor_USB_LM.Tests
             }
         }
 
-        // The built-in server dbserver.example\sql2014 reaches the stand-in through the SQL Server Browser
+        // The settings' server dbserver.example\sql2014 reaches the stand-in through the SQL Server Browser
         // look-up (UDP 1434), once .ci/run has pointed dbserver.example at this machine.
         [Fact]
         public void Started_without_arguments_it_saves_card_9386_for_terminal_7()
@@ -75,7 +75,7 @@ namespace Captura_Leitor_USB_LM.Tests
                 Assert.Equal(new[] { "7" }, db.Rows("SELECT NumeroInner FROM UsuariosEspecificosBioSagem"));
             }
             // The server, user and password come from the settings, not from the program itself.
-            string program = BitConverter.ToString(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Captura_Leitor_USB_LM.exe")));
+            string program = BitConverter.ToString(File.ReadAllBytes(Exe));
             foreach (string value in new[] { "dbserver.example", "usr_beltatix", "<db-password>" })
                 Assert.DoesNotContain(BitConverter.ToString(Encoding.Unicode.GetBytes(value)), program);
         }

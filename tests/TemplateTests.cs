@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Linq;
 using System.Net.NetworkInformation;
 using Xunit;
 
