@@ -116,7 +116,7 @@ namespace Captura_Leitor_USB_LM
                 IDbDataParameter parametro = cmd.CreateParameter();
                 parametro.ParameterName = "@p" + i;
                 // A null value is stored as an empty string, not DBNull.
-                parametro.Value = valores[i] ?? (object)string.Empty;
+                parametro.Value = valores[i] ?? string.Empty;
                 cmd.Parameters.Add(parametro);
             }
         }
