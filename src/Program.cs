@@ -22,7 +22,7 @@ namespace Captura_Leitor_USB_LM
                 // and terminal 7 are used.
                 if (args.Count() == 0)
                 {
-                    digital.tipoBAnco = 1;
+                    digital.tipoBanco = 1;
                     digital.banco = ConfigurationManager.AppSettings["banco"];
                     digital.usuario_banco = ConfigurationManager.AppSettings["usuario_banco"];
                     digital.senha = ConfigurationManager.AppSettings["senha"];
@@ -35,7 +35,7 @@ namespace Captura_Leitor_USB_LM
                 {
                     // Argument order is database type, language, server or folder, user, password,
                     // card number, then one terminal per remaining argument.
-                    digital.tipoBAnco = Convert.ToInt32(args[0]);
+                    digital.tipoBanco = Convert.ToInt32(args[0]);
                     Utils.idioma = Convert.ToInt32(args[1]);
                     // '*' stands for a space, so a value containing spaces can pass as one
                     // argument.

@@ -13,7 +13,7 @@ namespace Captura_Leitor_USB_LM
         public string numeroFisico { get; set; }
         public string Template1 { get; set; }
         public string Template2 { get; set; }
-        public int tipoBAnco { get; set; }
+        public int tipoBanco { get; set; }
         public string banco { get; set; }
         public string usuario_banco { get; set; }
         public string senha { get; set; }
@@ -34,7 +34,7 @@ namespace Captura_Leitor_USB_LM
             {
                 // 1 selects SQL Server. Any other value opens BeltaTix.mdb inside the folder given
                 // in banco.
-                if (tipoBAnco == 1)
+                if (tipoBanco == 1)
                 {
                     conn = new SqlConnection("Server=" + banco + "; Database=BeltaTix; Uid=" + usuario_banco + "; Pwd= " + senha + ";");
                     cmd = new SqlCommand();

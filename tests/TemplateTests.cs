@@ -11,7 +11,7 @@ namespace Captura_Leitor_USB_LM.Tests
         {
             return new Template
             {
-                tipoBAnco = 1, banco = db.Address, usuario_banco = "sa", senha = "x", numeroFisico = "9386",
+                tipoBanco = 1, banco = db.Address, usuario_banco = "sa", senha = "x", numeroFisico = "9386",
                 Template1 = template1, Template2 = template2, NumeroInner = new List<int>(terminals)
             };
         }
