@@ -22,8 +22,8 @@ namespace Captura_Leitor_USB_LM
                   throw new Exception(Utils.ResolveResString(3));
 
               // The loop returns on its first pass, so only dispos[0] is ever reported.
-              foreach (DeviceType devices in dispos)
-                  return devices.ToString();
+              foreach (DeviceType deviceType in dispos)
+                  return deviceType.ToString();
 
               throw new Exception(Utils.ResolveResString(3));
           }
@@ -63,11 +63,11 @@ namespace Captura_Leitor_USB_LM
                 throw new Exception(Utils.ResolveResString(10));
 
             // A shorter template is zero-padded to 256 bytes. A longer one makes Array.Copy throw.
-            Byte[] Template = new Byte[256];
-            Array.Copy(result.Template, Template, result.Template.Length);
+            Byte[] template = new Byte[256];
+            Array.Copy(result.Template, template, result.Template.Length);
 
             // "0A-1F" becomes "0A1F": two characters per byte, so 512 characters in all.
-            return BitConverter.ToString(Template).Replace("-", "");
+            return BitConverter.ToString(template).Replace("-", "");
         }
 
         private static void ConfiguraComponente(ref MorphoAcquisitionComponent AcqComponent)
